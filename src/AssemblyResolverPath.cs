@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using RevitAssemblyResolver;
+
+namespace ATFRevitRCEHost
+{
+    /// <summary>
+    /// Prepends the given directory to the process Path variable so native dependencies there can
+    /// be found. It also keeps a Resolver for that directory until disposed.
+    /// </summary>
+    internal class AssemblyResolverPath : IDisposable
+    {
+        private static readonly string Path = "Path";
+        private string? m_oldPath;
+        private Resolver? m_resolver;
+
+        public AssemblyResolverPath(string revitDir)
+        {
+            m_oldPath = Environment.GetEnvironmentVariable(Path);
+            Environment.SetEnvironmentVariable(Path, string.IsNullOrEmpty(m_oldPath) ? revitDir : revitDir + System.IO.Path.PathSeparator + m_oldPath);
+            m_resolver = new Resolver(revitDir);
+        }
+
+        public void Dispose()
+        {
+            // The resolver is released before the saved Path value is put back.
+            if (m_resolver != null)
+            {
+                m_resolver.Dispose();
+                m_resolver = null;
+            }
+
+            if (m_oldPath != null)
+            {
+                Environment.SetEnvironmentVariable(Path, m_oldPath);
+                m_oldPath = null;
+            }
+        }
+    }
+}
