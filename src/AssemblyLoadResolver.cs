@@ -23,11 +23,11 @@ namespace ATFRevitRCEHost
             {
                 return;
             }
-            // Entries are stored as lower-cased full paths. List.Contains compares ordinally, so
-            // this lets the same directory given with different case or as a relative path be
-            // added once. Directories that do not exist are ignored.
-            string fullPath = Path.GetFullPath(directory).ToLower();
-            if (!m_searchDirectories.Contains(fullPath))
+            // Entries are stored as full paths and compared ignoring case, so the same directory
+            // given with different case or as a relative path is added once, and a directory keeps
+            // the case a case-sensitive file system needs. Directories that do not exist are ignored.
+            string fullPath = Path.GetFullPath(directory);
+            if (!m_searchDirectories.Contains(fullPath, StringComparer.OrdinalIgnoreCase))
             {
                 m_searchDirectories.Add(fullPath);
             }
@@ -35,11 +35,8 @@ namespace ATFRevitRCEHost
 
         public void RemoveSearchDirectory(string directory)
         {
-            string fullPath = Path.GetFullPath(directory).ToLower();
-            if (m_searchDirectories.Contains(fullPath))
-            {
-                m_searchDirectories.Remove(fullPath);
-            }
+            string fullPath = Path.GetFullPath(directory);
+            m_searchDirectories.RemoveAll(d => string.Equals(d, fullPath, StringComparison.OrdinalIgnoreCase));
         }
 
         public AssemblyLoadResolver()
