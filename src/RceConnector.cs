@@ -41,7 +41,8 @@ namespace ATFRevitRCEHost
         {
             m_progressHandler?.Dispose();
             m_progressHandler = null;
-            m_progressHandler = new ProgressHandler(m_application, Utilities.FindProcess(processId), HostFailureProcessor.ProgressStyle);
+            // A process that does not run is null, which ProgressHandler refuses: the call fails.
+            m_progressHandler = new ProgressHandler(m_application, Utilities.FindProcess(processId)!, HostFailureProcessor.ProgressStyle);
         }
 
         public ProgressStyle SetProgress(ProgressStyle progressStyle)
