@@ -87,7 +87,13 @@ public sealed class HostProcess : IDisposable
 
     public bool WaitExit(int seconds)
     {
-        return Process.WaitForExit(seconds * 1000);
+        if (!Process.WaitForExit(seconds * 1000))
+        {
+            return false;
+        }
+        // Without a timeout, it also waits until the output has been read to its end.
+        Process.WaitForExit();
+        return true;
     }
 
     public void Dispose()
