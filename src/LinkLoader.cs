@@ -54,8 +54,9 @@ namespace ATFRevitRCEHost
                         LinkLoadResult loaded = rvtLink.Load();
                         switch (loaded.LoadResult)
                         {
-                            // The load was refused, so the recorded path is also retried in its
-                            // converted local-folder form.
+                            // The load was refused, or found no file at the recorded path, so the
+                            // recorded path is also retried in its converted local-folder form.
+                            case LinkLoadResultType.LinkNotFound:
                             case LinkLoadResultType.FileWithThisPathAndNameAlreadyLoaded:
                                 // Note, at this point we don't care if the loaded link has a different database GUID
                                 // because the load actually failed.
@@ -239,9 +240,13 @@ namespace ATFRevitRCEHost
             if (File.Exists(searchFile)) return searchFile;
 
             // Searches all subfolders and returns the first match in enumeration order, which is
-            // not guaranteed to be the nearest copy.
-            var searchedFiles = new List<FileInfo>(dir.EnumerateFiles(fileName, SearchOption.AllDirectories));
-            if (searchedFiles.Count > 0) return searchedFiles[0].FullName;
+            // not guaranteed to be the nearest copy. A folder that does not exist here is passed
+            // over, and the search climbs on.
+            if (dir.Exists)
+            {
+                var searchedFiles = new List<FileInfo>(dir.EnumerateFiles(fileName, SearchOption.AllDirectories));
+                if (searchedFiles.Count > 0) return searchedFiles[0].FullName;
+            }
 
             return SearchWithinFolder(topLevel, dir.Parent, fileName); // the top level check stops the search before dir.Parent can become null
         }

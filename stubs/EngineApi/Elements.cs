@@ -266,7 +266,8 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// Loads the link from its recorded path; refused when a document of that file name is open.
+        /// Loads the link from its recorded path; refused when a document of that file name is open, not
+        /// found when no file is at that path.
         /// </summary>
         public LinkLoadResult Load()
         {
@@ -275,8 +276,9 @@ namespace Autodesk.Revit.DB
             {
                 return new LinkLoadResult(LinkLoadResultType.FileWithThisPathAndNameAlreadyLoaded);
             }
-            Document.Links[Id.Value] = File.Exists(LinkPath) ? Document.Application.ReadDocument(LinkPath) : null;
-            return new LinkLoadResult(LinkLoadResultType.LinkLoaded);
+            var found = File.Exists(LinkPath);
+            Document.Links[Id.Value] = found ? Document.Application.ReadDocument(LinkPath) : null;
+            return new LinkLoadResult(found ? LinkLoadResultType.LinkLoaded : LinkLoadResultType.LinkNotFound);
         }
 
         public LinkLoadResult LoadFrom(ModelPath path, OpenOptions options, WorksetConfiguration config)

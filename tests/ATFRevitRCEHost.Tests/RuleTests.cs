@@ -105,12 +105,15 @@ public class RuleTests
             var models = Path.Combine(home, "BIM 360", "Project", "Models");
             Directory.CreateDirectory(Path.Combine(models, "Level"));
             var link = Sample.Write(Path.Combine(models, "Link.rvt"), """<Element Id="5" Category="Columns" Name="Column"/>""");
+            Sample.Write(Path.Combine(models, "Moved.rvt"), """<Element Id="6" Category="Columns" Name="Pillar"/>""");
             var host = Sample.Write(Path.Combine(home, "host.rvt"), """
                 <Element Id="20" Class="RevitLinkType" Name="Link.rvt" Path="bim 360://Project/Models/Level/Link.rvt"/>
                 <Element Id="21" Class="RevitLinkType" Name="Other.rvt" Path="Other Drive://Project/Models/Other.rvt"/>
+                <Element Id="22" Class="RevitLinkType" Name="Moved.rvt" Path="bim 360://Project/Models/Old/Moved.rvt"/>
                 """);
             var application = NewApplication();
-            // A document of the link's file name is open, so its plain load is refused.
+            // A document of the link's file name is open, so its plain load is refused. Moved.rvt's
+            // plain load finds no file, and its recorded folder is not here.
             application.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(link), new OpenOptions());
             var document = application.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(host), RceConnector.CreateRvtOpenOptions());
             Kept();
@@ -118,6 +121,7 @@ public class RuleTests
             LinkLoader.LoadRvtLinks(document);
 
             Assert.Equal(LinkedFileStatus.Loaded, document.GetElement(new ElementId(20))!.GetExternalFileReference().GetLinkedFileStatus());
+            Assert.Equal(LinkedFileStatus.Loaded, document.GetElement(new ElementId(22))!.GetExternalFileReference().GetLinkedFileStatus());
             Assert.Equal(new[] { "  <Warning>Other Drive://Project/Models/Other.rvt</Warning>" }, Kept().Output);
         }
         finally
