@@ -68,7 +68,8 @@ namespace ATFRevitRCEHost
 
         private async Task StartHost()
         {
-            await m_host.StartAsync();
+            // Goes on off the form's thread, which Form1_Load blocks while it waits.
+            await m_host.StartAsync().ConfigureAwait(false);
         }
 
         private void Form1_Shown(object sender, EventArgs e)
@@ -84,6 +85,11 @@ namespace ATFRevitRCEHost
             if (disposing && components != null)
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                m_Timer?.Dispose();
+                m_ExternalProcess?.Dispose();
             }
             base.Dispose(disposing);
         }

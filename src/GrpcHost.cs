@@ -68,8 +68,10 @@ namespace ATFRevitRCEHost
         {
             if (ServiceHost != null)
             {
-                // StopAsync is not awaited, so Dispose returns before shutdown completes.
-                ServiceHost?.StopAsync();
+                // Waits until the server has stopped, then releases the host and its services. Both
+                // run off this thread, as the stop goes on through the context of the thread it starts on.
+                var serviceHost = ServiceHost;
+                Task.Run(async () => { await serviceHost.StopAsync(); await serviceHost.DisposeAsync(); }).Wait();
                 ServiceHost = null;
             }
         }

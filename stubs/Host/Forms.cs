@@ -1,6 +1,6 @@
 // Stand-in for the windowing toolkit (System.Windows.Forms), which does not run on this system: a form
 // that only carries the members the host's hidden form uses, and a message loop that runs the work
-// invoked on the form until it is closed.
+// invoked or posted to it (its synchronization context) until it is closed.
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Drawing;
@@ -87,9 +87,18 @@ namespace System.Windows.Forms
             return InvokeRequired ? EndInvoke(BeginInvoke(method, args)) : method.DynamicInvoke(args);
         }
 
+        /// <summary>
+        /// As in the toolkit, an await on the form's thread goes on through the form's work.
+        /// </summary>
+        private sealed class LoopContext(Form form) : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object? state) => form.BeginInvoke(callback, state);
+        }
+
         internal void RunLoop()
         {
             m_loopThread = Thread.CurrentThread;
+            SynchronizationContext.SetSynchronizationContext(new LoopContext(this));
             Load?.Invoke(this, EventArgs.Empty);
             Shown?.Invoke(this, EventArgs.Empty);
             foreach (var work in m_work.GetConsumingEnumerable())
