@@ -69,8 +69,8 @@ namespace ATFRevitRCEHost
                     }
                 }
 
-                string[] args2 = assemblyString.Split(',');
-                string assemblyFileName = args2[0];
+                string[] nameParts = assemblyString.Split(',');
+                string assemblyFileName = nameParts[0];
                 string assemblyFilePath = SearchAssemblyFile(assemblyFileName);
                 // SearchAssemblyFile can return a path that does not exist, or null, so existence
                 // is checked again here.
@@ -82,10 +82,10 @@ namespace ATFRevitRCEHost
                 // Satellite resource assemblies for a specific culture, such as "Culture=en-US",
                 // return null without logging. The runtime then falls back to the neutral
                 // resources.
-                if (args2.Length > 2)
+                if (nameParts.Length > 2)
                 {
-                    string neutral = args2[2];
-                    if (assemblyFileName.EndsWith(".resources", StringComparison.CurrentCultureIgnoreCase) && !neutral.EndsWith("neutral", StringComparison.CurrentCultureIgnoreCase))
+                    string culture = nameParts[2];
+                    if (assemblyFileName.EndsWith(".resources", StringComparison.CurrentCultureIgnoreCase) && !culture.EndsWith("neutral", StringComparison.CurrentCultureIgnoreCase))
                     {
                         return null;
                     }
@@ -100,8 +100,7 @@ namespace ATFRevitRCEHost
         {
             try
             {
-                Assembly assembly = LoadContextUtility.LoadAssembly(assemblyFile, args.RequestingAssembly, typeof(AssemblyLoadResolver));
-                return assembly;
+                return LoadContextUtility.LoadAssembly(assemblyFile, args.RequestingAssembly, typeof(AssemblyLoadResolver));
             }
             catch (Exception ex)
             {
