@@ -10,14 +10,14 @@ namespace ATFRevitRCEHost
     /// </summary>
     internal class AssemblyResolverPath : IDisposable
     {
-        private static readonly string Path = "Path";
+        private static readonly string PathVariable = "Path";
         private string? m_oldPath;
         private Resolver? m_resolver;
 
         public AssemblyResolverPath(string revitDir)
         {
-            m_oldPath = Environment.GetEnvironmentVariable(Path);
-            Environment.SetEnvironmentVariable(Path, string.IsNullOrEmpty(m_oldPath) ? revitDir : revitDir + System.IO.Path.PathSeparator + m_oldPath);
+            m_oldPath = Environment.GetEnvironmentVariable(PathVariable);
+            Environment.SetEnvironmentVariable(PathVariable, string.IsNullOrEmpty(m_oldPath) ? revitDir : revitDir + Path.PathSeparator + m_oldPath);
             m_resolver = new Resolver(revitDir);
         }
 
@@ -32,7 +32,7 @@ namespace ATFRevitRCEHost
 
             if (m_oldPath != null)
             {
-                Environment.SetEnvironmentVariable(Path, m_oldPath);
+                Environment.SetEnvironmentVariable(PathVariable, m_oldPath);
                 m_oldPath = null;
             }
         }
