@@ -18,8 +18,7 @@ internal class CustomExporterEx : CustomExporter
         if (onElementAction is null)
             throw new ArgumentNullException(nameof(onElementAction));
 
-        var rde = new CustomExporterEx(view.Document, onElementAction);
-        rde.Export(view);
+        new CustomExporterEx(view.Document, onElementAction).Export(view);
     }
 
     private CustomExporterEx(Document document, Action<Document, ElementId> onElementAction)
@@ -64,9 +63,9 @@ internal class CustomExporterEx : CustomExporter
             return false;
         }
 
-    #region Document and Element States
+        #region Document and Element States
 
-    public RenderNodeAction OnViewBegin(ViewNode node)
+        public RenderNodeAction OnViewBegin(ViewNode node)
         {
             return RenderNodeAction.Proceed;
         }
