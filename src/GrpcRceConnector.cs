@@ -149,8 +149,8 @@ namespace ATFRevitRCEHost
 
         public override Task<BoolReply> CloseRevitFile(StringArg request, ServerCallContext context)
         {
-            var RevitDocument = request.Value;
-            m_rceConnector.CloseRevitFile(RevitDocument);
+            var revitDocument = request.Value;
+            m_rceConnector.CloseRevitFile(revitDocument);
             return SuccessResult();
         }
 
@@ -253,9 +253,9 @@ namespace ATFRevitRCEHost
         public override Task<BoolReply> CreateIfcFile(StringStringStringArg request, ServerCallContext context)
         {
             var inputAtfzFile = request.Value1;
-            var outputIFCfile = request.Value2;
+            var outputIfcFile = request.Value2;
             var optionsFileName = request.Value3;
-            m_rceConnector.CreateIfcFile(inputAtfzFile, outputIFCfile, optionsFileName);
+            m_rceConnector.CreateIfcFile(inputAtfzFile, outputIfcFile, optionsFileName);
             return SuccessResult();
         }
 
