@@ -25,18 +25,17 @@ namespace ATFRevitRCEHost
         {
             foreach (FailureMessageAccessor failure in failuresAccessor.GetFailureMessages())
             {
-                IList<FailureResolutionType> failureResolutionTooltips = failuresAccessor.GetAttemptedResolutionTypes(failure);
+                IList<FailureResolutionType> attemptedResolutionTypes = failuresAccessor.GetAttemptedResolutionTypes(failure);
                 // After three attempted resolution types on one failure, processing gives up and
                 // rolls back, so resolve-and-recheck cycles cannot repeat without end.
-                if (failureResolutionTooltips.Count >= 3)
+                if (attemptedResolutionTypes.Count >= 3)
                 {
                     ReportError(new OperationCanceledException().Message);
                     return FailureProcessingResult.ProceedWithRollBack;
                 }
 
-                var sev = failure.GetSeverity();
                 var failingElementIds = new List<ElementId>(failure.GetFailingElementIds());
-                switch (sev)
+                switch (failure.GetSeverity())
                 {
                     case FailureSeverity.Warning:
                     {
@@ -92,7 +91,7 @@ namespace ATFRevitRCEHost
             ReportError(GetReportLine(failure, failingElementIds));
         }
 
-        static void ReportError ( string message )
+        static void ReportError(string message)
         {
             using var red = TextColor.Red;
             Console.Error.WriteLine(message);
@@ -134,8 +133,7 @@ namespace ATFRevitRCEHost
                     break;
                 }
 
-                var ElementId = failingElementIds[i];
-                report.Append(ElementId);
+                report.Append(failingElementIds[i]);
                 comma = false;
             }
 
