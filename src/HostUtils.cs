@@ -103,12 +103,12 @@ namespace ATFRevitRCEHost
         /// </summary>
         internal static ElementId FindView3DFamilyType(Document doc)
         {
-            FilteredElementCollector pViewFamilyTypeFilter = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType));
+            FilteredElementCollector viewFamilyTypes = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType));
 
-            foreach (Element elem in pViewFamilyTypeFilter)
+            foreach (Element elem in viewFamilyTypes)
             {
-                ViewFamilyType pViewFamilyType = elem as ViewFamilyType;
-                if (pViewFamilyType != null && pViewFamilyType.ViewFamily == ViewFamily.ThreeDimensional)
+                ViewFamilyType viewFamilyType = elem as ViewFamilyType;
+                if (viewFamilyType != null && viewFamilyType.ViewFamily == ViewFamily.ThreeDimensional)
                 {
                     return elem.Id;
                 }
