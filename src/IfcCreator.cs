@@ -19,9 +19,8 @@ internal static class IfcCreator
 
         IFCVersion ifcVersion;
         // Matching is case-insensitive, so "ifc2x3" and "Ifc4x3" are accepted; a null version
-        // throws here before the switch.
-        string     literal = version.ToUpper();
-        switch (literal)
+        // throws here.
+        switch (version.ToUpper())
         {
             // IFC2X3 is exported as the Coordination View 2.0 flavour, not plain 2x3.
             case "IFC2X3": ifcVersion = IFCVersion.IFC2x3CV2;
