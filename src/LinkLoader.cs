@@ -180,14 +180,14 @@ namespace ATFRevitRCEHost
             // null.
             if (!file.StartsWith(userProfile, StringComparison.OrdinalIgnoreCase)) return null;
 
-            string acdDocs = Path.Combine(userProfile, FolderAutodeskDocs);
+            string accDocs = Path.Combine(userProfile, FolderAutodeskDocs);
             string bim360 = Path.Combine(userProfile, FolderBim360);
             string driveOrRootName;
             string restOfPath;
-            if (file.StartsWith(acdDocs, StringComparison.OrdinalIgnoreCase))
+            if (file.StartsWith(accDocs, StringComparison.OrdinalIgnoreCase))
             {
                 driveOrRootName = DriveAutodeskDocs;
-                restOfPath = file.Substring(acdDocs.Length);
+                restOfPath = file.Substring(accDocs.Length);
             }
             else if (file.StartsWith(bim360, StringComparison.OrdinalIgnoreCase))
             {
