@@ -8,7 +8,6 @@ using System.Linq;
 
 
 #pragma warning disable CS0162
-#pragma warning disable 162
 
 namespace ATFRevitRCEHost
 {
